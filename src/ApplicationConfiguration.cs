@@ -1,5 +1,6 @@
 /// <summary>
-/// Sets visual styles, text rendering default and per-monitor DPI before any form exists.
+/// Sets visual styles and the text rendering default before any form exists. Per-monitor DPI
+/// comes from App.config, as .NET Framework takes it.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -7,6 +8,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

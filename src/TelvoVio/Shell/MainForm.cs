@@ -436,7 +436,7 @@ public sealed class MainForm : Form
                     var lines = new List<string>();
                     while (!reader.EndOfStream)
                     {
-                        var line = await reader.ReadLineAsync(token).ConfigureAwait(false);
+                        var line = await reader.ReadLineAsync().ConfigureAwait(false);
                         if (line == null) break;
                         if (!string.IsNullOrWhiteSpace(line))
                             lines.Add(line.Trim().Trim('"'));
