@@ -129,7 +129,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
     public class WebView2 : Control
     {
-        private readonly ListBox _received = new ListBox { Dock = DockStyle.Fill };
+        private readonly ListBox _received = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
 
         public WebView2()
         {
