@@ -73,14 +73,15 @@ public sealed class ShellTests : IDisposable
 
     CoreWebView2 Page => OnUi(() => _form!.Controls.OfType<WebView2>().Single().CoreWebView2);
 
-    /// <summary>The names in each open-files message the page received, one list a message.</summary>
-    static List<List<string>> Opened(string output) =>
+    /// <summary>A field of each file in each open-files message in the output, one list a message.</summary>
+    static List<List<string>> OpenedIn(string output, string field = "name") =>
         output.Split('\n').Where(l => l.Contains("\"open-files\""))
             .Select(l => JsonDocument.Parse(l).RootElement.GetProperty("files").EnumerateArray()
-                .Select(f => f.GetProperty("name").GetString()!).ToList())
+                .Select(f => f.GetProperty(field).GetString()!).ToList())
             .ToList();
 
-    static List<List<string>> Opened() => Opened(OnUi(() => PageOut.ToString()));
+    /// <summary>What reached the page in this test.</summary>
+    static List<List<string>> Opened(string field = "name") => OpenedIn(OnUi(() => PageOut.ToString()), field);
 
     static readonly Type Program = typeof(MainForm).Assembly.GetType("TelvoVio.Shell.Program")!;
 
@@ -111,16 +112,20 @@ public sealed class ShellTests : IDisposable
                 return 0;
             });
             // Under Mono a cancelled WaitForConnectionAsync still takes one more connection, so
-            // one is made here for the closed window's listener before the next window listens.
+            // one is made here for the closed window's listener, and the next window waits until
+            // that listener has let its socket go.
+            var name = (string)Program.GetField("PipeName").GetValue(null);
             try
             {
-                using var pipe = new NamedPipeClientStream(".", (string)Program.GetField("PipeName").GetValue(null), PipeDirection.Out);
+                using var pipe = new NamedPipeClientStream(".", name, PipeDirection.Out);
                 pipe.Connect(300);
             }
             catch (TimeoutException)
             {
                 // That listener never started.
             }
+
+            SpinWait.SpinUntil(() => !File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name)), 2000);
         }
 
         Directory.Delete(_dir, true);
@@ -166,25 +171,24 @@ public sealed class ShellTests : IDisposable
             child.Kill();
         }
 
-        var opened = Assert.Single(Opened(output.ToString()));
-        Assert.Equal(["a.pdf", "b.CCSPDF"], opened);
-        var copies = Directory.GetFiles(Path.Combine(temp, "telvovio-open"), "*", SearchOption.AllDirectories);
-        foreach (var url in JsonDocument.Parse(output.ToString().Split('\n').Single(l => l.Contains("open-files")))
-                     .RootElement.GetProperty("files").EnumerateArray().Select(f => f.GetProperty("url").GetString()!))
+        Assert.Equal(["a.pdf", "b.CCSPDF"], Assert.Single(OpenedIn(output.ToString())));
+        var openDir = Directory.GetDirectories(Path.Combine(temp, "telvovio-open")).Single();
+        foreach (var url in OpenedIn(output.ToString(), "url")[0])
         {
-            Assert.StartsWith("https://velranex-open.local/", url);
-            Assert.Contains(copies, c => Path.GetFileName(c) == url.Substring(url.LastIndexOf('/') + 1));
+            Assert.Matches("^https://velranex-open.local/[0-9a-f]{32}_", url);
+            Assert.True(File.Exists(Path.Combine(openDir, url.Substring(url.LastIndexOf('/') + 1))));
         }
     }
 
     [Fact]
     public void A_second_launch_hands_its_files_to_the_running_window()
     {
-        Show();
-        var file = MakeFile("handed.pdf");
-        Forward([file]);
+        Show(MakeFile("first.pdf"));
+        Page.PostWebMessageFromPage("{\"type\":\"ready\"}");
         WaitFor(() => Opened().Count == 1);
-        Assert.Equal(["handed.pdf"], Opened()[0]);
+        Forward([MakeFile("handed.pdf")]);
+        WaitFor(() => Opened().Count == 2);
+        Assert.Equal(["handed.pdf"], Opened()[1]);
     }
 
     [Fact]
@@ -204,7 +208,7 @@ public sealed class ShellTests : IDisposable
         var form = Show(MakeFile("closing.pdf"));
         Page.PostWebMessageFromPage("{\"type\":\"ready\"}");
         WaitFor(() => Opened().Count == 1);
-        var url = OnUi(() => PageOut.ToString()).Split('"').Single(s => s.StartsWith("https://velranex-open.local/"));
+        var url = Opened("url")[0][0];
         var copy = Directory.GetFiles(Path.Combine(Path.GetTempPath(), "telvovio-open"), url.Substring(url.LastIndexOf('/') + 1), SearchOption.AllDirectories).Single();
 
         OnUi(() =>
@@ -225,17 +229,9 @@ public sealed class ShellTests : IDisposable
         File.WriteAllText(Path.Combine(app, "blank.test.html"), "<title> </title>");
         try
         {
-            OnUi(() =>
-            {
-                Page.Navigate("https://app.local/named.test.html");
-                return 0;
-            });
+            Page.Navigate("https://app.local/named.test.html");
             WaitFor(() => form.Text == "Velranex Editor");
-            OnUi(() =>
-            {
-                Page.Navigate("https://app.local/blank.test.html");
-                return 0;
-            });
+            Page.Navigate("https://app.local/blank.test.html");
             WaitFor(() => Page.DocumentTitle == "");
             Assert.Equal("Velranex Editor", OnUi(() => form.Text));
         }
