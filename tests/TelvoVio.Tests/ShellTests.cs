@@ -184,8 +184,13 @@ public sealed class ShellTests : IDisposable
     public void A_second_launch_hands_its_files_to_the_running_window()
     {
         Show(MakeFile("first.pdf"));
+        // Files handed on while the page still loads wait for it.
+        Forward([MakeFile("early.pdf")]);
+        Thread.Sleep(500);
+        Assert.Empty(Opened());
         Page.PostWebMessageFromPage("{\"type\":\"ready\"}");
         WaitFor(() => Opened().Count == 1);
+        Assert.Equal(["first.pdf", "early.pdf"], Opened()[0]);
         Forward([MakeFile("handed.pdf")]);
         WaitFor(() => Opened().Count == 2);
         Assert.Equal(["handed.pdf"], Opened()[1]);

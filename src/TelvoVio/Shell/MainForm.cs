@@ -298,14 +298,14 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Returns early, leaving the queue intact, until WebView2 and the temp folder exist. It takes
-    /// and clears the queue under the lock. Each file is copied with a GUID prefix, so two
-    /// report.pdf files from different folders get distinct names. A failed copy shows a warning
-    /// and drops only that file.
+    /// Returns early, leaving the queue intact, until WebView2 and the temp folder exist and the
+    /// page is ready. It takes and clears the queue under the lock. Each file is copied with a GUID
+    /// prefix, so two report.pdf files from different folders get distinct names. A failed copy
+    /// shows a warning and drops only that file.
     /// </summary>
     private Task FlushPendingOpensAsync()
     {
-        if (_web.CoreWebView2 == null || _openMapDir == null)
+        if (_web.CoreWebView2 == null || _openMapDir == null || !_pageReady)
             return Task.CompletedTask;
 
         List<string> items;

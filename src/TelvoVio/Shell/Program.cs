@@ -74,6 +74,6 @@ internal static class Program
         }
 
         foreach (var path in files)
-            writer.WriteLine(path);
+            writer.WriteLine(Path.GetFullPath(path));
     }
 }
