@@ -58,9 +58,6 @@ internal static class Program
 
     static void ForwardToRunningInstance(List<string> files)
     {
-        if (files.Count == 0)
-            files = new List<string>();
-
         using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
         client.Connect(2000);
         using var writer = new StreamWriter(client, Encoding.UTF8) { AutoFlush = true };
