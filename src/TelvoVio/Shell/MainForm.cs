@@ -176,7 +176,7 @@ public sealed class MainForm : Form
                     if (string.IsNullOrWhiteSpace(title))
                         return;
 
-                    // A title that already contains the checked name is used as-is; any other
+                    // A title that already contains VELRANEX is used as-is; any other
                     // title gets the app name in front, e.g. "Invoice" becomes "TelvoVio —
                     // Invoice".
                     Text = title.Contains("VELRANEX", StringComparison.OrdinalIgnoreCase)
